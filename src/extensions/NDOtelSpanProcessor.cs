@@ -244,7 +244,7 @@ namespace com.priteria.otel.extensions
                 string dbUser  = "NA";
                 string spanKind = "NA";
 
-                foreach (var kvp in activity.Tags)
+                foreach (var kvp in activity.TagObjects)
                 {
                     if (string.Equals(kvp.Key, "db.system", StringComparison.Ordinal))
                     {
