@@ -1,6 +1,6 @@
 /* Stand-in for the native monitoring agent ILRewriteProfiler.so: exactly the functions that the
- * plugin's NativeLibs declares. Settings come from a key=value file (NDAGENT_SETTINGS, else
- * ndagent.conf in the working directory); every call that hands data over appends one readable
+ * plugin's NativeLibs declares. Settings come from a key=value file, ndagent.conf in the working
+ * directory; every call that hands data over appends one readable
  * line to the records file that the setting "records" names (else ndagent.records). */
 #define _GNU_SOURCE
 #include <pthread.h>
@@ -16,8 +16,7 @@ static int tr, pct;
 /* Re-reads the settings file; keys not in it keep their last value. */
 static void load_settings(void)
 {
-    const char *path = getenv("NDAGENT_SETTINGS");
-    FILE *f = fopen(path ? path : "ndagent.conf", "r");
+    FILE *f = fopen("ndagent.conf", "r");
     char line[1200];
     if (!f)
         return;

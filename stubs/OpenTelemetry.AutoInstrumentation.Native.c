@@ -1,9 +1,8 @@
 /* Stand-in for the host's native CLR profiler, OpenTelemetry.AutoInstrumentation.Native.so: it
  * rewrites no method; AddInstrumentations appends one readable line per definition it receives
- * to the file that NDPROFILER_RECORDS names (else profiler.records in the working directory). */
+ * to profiler.records in the working directory. */
 #include <stdint.h>
 #include <stdio.h>
-#include <stdlib.h>
 
 /* The layout of NativeLibs.NativeCallTargetDefinition: UTF-16 strings, 2 bytes a unit. */
 typedef struct {
@@ -30,8 +29,7 @@ static void put_utf16(FILE *f, const uint16_t *s)
 
 void AddInstrumentations(const uint16_t *id, const Definition *definitions, int size)
 {
-    const char *path = getenv("NDPROFILER_RECORDS");
-    FILE *f = fopen(path ? path : "profiler.records", "a");
+    FILE *f = fopen("profiler.records", "a");
     if (!f)
         return;
     for (int i = 0; i < size; i++) {
