@@ -164,17 +164,20 @@ public class PluginTests
     }
 
     [Fact]
-    public void Initialize_AnswersUnresolvedLoadsFromTheConfiguredPath()
+    public void Initialize_AnswersUnresolvedLoadsFromTheConfiguredFolder()
     {
-        const string variable = "/home/appuser/DOTNET/dotnet_dll/NDOtelPlugin/bin/Debug/net8.0/NDOtelPlugin.dll";
-        string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "dotnetCoreApp.dll");
+        const string variable = "NDOTEL_SHARED_ASSEMBLY_PATH";
+        string folder = Directory.CreateTempSubdirectory().FullName;
+        string path = Path.Combine(folder, "dotnetCoreApp.dll");
         File.Copy(Path.Combine("probe", "dotnetCoreApp.dll"), path);
         plugin.Initialize();
-        Environment.SetEnvironmentVariable(variable, path);
+        Environment.SetEnvironmentVariable(variable, folder);
         try
         {
             var assembly = AssemblyLoadContext.Default.LoadFromAssemblyName(new AssemblyName("dotnetCoreApp"));
             Assert.Equal(path, assembly.Location);
+            // A name that the folder does not hold is not answered with another assembly.
+            Assert.Throws<FileNotFoundException>(() => AssemblyLoadContext.Default.LoadFromAssemblyName(new AssemblyName("NotInTheFolder")));
         }
         finally
         {

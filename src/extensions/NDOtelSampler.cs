@@ -32,13 +32,12 @@ public class NDOtelSampler : Sampler
         // immediately.
         sessionPctVal = NativeLibs.getBciInstrSessionPctVal();
         // This gives a value from 0.00 to 99.99 in steps of 0.01. For example, 0.12345 becomes
-        // 1234 and then 12.34. With a setting of 100, every trace is kept. With 0, traces are kept
-        // only when the draw is exactly 0.00.
+        // 1234 and then 12.34. With a setting of 100, every trace is kept. With 0, none is.
         float percentage = ((int)(new Random().NextDouble() * 10000)) / 100f;
 
-        // Because of the inclusive comparison, a setting of 50 keeps the draws 0.00 through 50.00,
-        // which is 5001 of the 10000 possible values.
-        if (percentage <= sessionPctVal)
+        // A setting of 50 keeps the draws 0.00 through 49.99, which is 5000 of the 10000 possible
+        // values.
+        if (percentage < sessionPctVal)
         {
             return new SamplingResult(SamplingDecision.RecordAndSample);
         }
@@ -79,8 +78,8 @@ public class NDOtelSampler : Sampler
             {
                 headersInfo += $"{header.Key}={HeaderValueForTag(header.Key, header.Value.ToString())}&";
             }
-            // With no headers, headersInfo is null and this throws.
-            string modifiedString = headersInfo.Substring(0, headersInfo.Length - 1);
+            // With no headers, headersInfo is null and no tag is set.
+            string modifiedString = headersInfo?.Substring(0, headersInfo.Length - 1);
 
             activity.SetTag("http.request.headers", modifiedString);
         };
@@ -93,7 +92,7 @@ public class NDOtelSampler : Sampler
             {
                 headersInfo += $"{header.Key}={HeaderValueForTag(header.Key, header.Value.ToString())}&";
             }
-            string modifiedString = headersInfo.Substring(0, headersInfo.Length - 1);
+            string modifiedString = headersInfo?.Substring(0, headersInfo.Length - 1);
 
             activity.SetTag("http.response.headers", modifiedString);
         };

@@ -38,6 +38,13 @@ public static class MethodIntegrationWithNoArg
             return CallTargetReturn.GetDefault();
         }
 
+        // A call that threw ends its span as an error, with the exception recorded on it.
+        if (exception != null)
+        {
+            activity.SetStatus(ActivityStatusCode.Error, exception.Message);
+            activity.AddException(exception);
+        }
+
         // Stopping ends the span, and only then is it handed to the processors and exporters.
         activity.Stop();
         

@@ -4,6 +4,7 @@ using OpenTelemetry.Trace;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Runtime.Loader;
@@ -28,9 +29,9 @@ namespace com.priteria.otel.plugins
         /// </summary>
         public static Assembly LoadAssemblyFromSharedLocation(AssemblyLoadContext context, AssemblyName assemblyName)
         {
-            // Get the path to the shared assembly from
+            // Get the path to the shared assembly folder from
             // an environment variable.
-            var tracerPath = Environment.GetEnvironmentVariable("/home/appuser/DOTNET/dotnet_dll/NDOtelPlugin/bin/Debug/net8.0/NDOtelPlugin.dll");
+            var tracerPath = Environment.GetEnvironmentVariable("NDOTEL_SHARED_ASSEMBLY_PATH");
             // Ignore satellite assemblies
             if (assemblyName.Name?.EndsWith("resources") != null && assemblyName.Name.EndsWith("resources"))
             {
@@ -38,12 +39,13 @@ namespace com.priteria.otel.plugins
             }
 
 
-            // When the variable is unset, nothing is loaded. Otherwise every unresolved assembly
-            // is loaded from that single path.
+            // When the variable is unset, nothing is loaded. Otherwise an unresolved assembly is
+            // loaded from its own file in that folder, when the folder holds it.
             if (tracerPath != null)
             {
-                var assemblyLocation = tracerPath;
-                return context.LoadFromAssemblyPath(assemblyLocation);
+                var assemblyLocation = Path.Combine(tracerPath, assemblyName.Name + ".dll");
+                if (File.Exists(assemblyLocation))
+                    return context.LoadFromAssemblyPath(assemblyLocation);
             }
 
             return null;
@@ -137,8 +139,8 @@ namespace com.priteria.otel.plugins
                     headersInfo += $"{header.Key}={HeaderValueForTag(header.Key, header.Value.ToString())}&";
                 }
                 // This drops the trailing '&', so "A=1&B=2&" becomes "A=1&B=2". With no headers,
-                // headersInfo stays null and this call throws.
-                string modifiedString = headersInfo.Substring(0, headersInfo.Length - 1);
+                // headersInfo stays null and no tag is set.
+                string modifiedString = headersInfo?.Substring(0, headersInfo.Length - 1);
 
                 activity.SetTag("http.request.headers", modifiedString);
             };
@@ -153,7 +155,7 @@ namespace com.priteria.otel.plugins
                 }
                 // With no response headers, headersInfo is still null here, as in the request
                 // handler.
-                string modifiedString = headersInfo.Substring(0, headersInfo.Length - 1);
+                string modifiedString = headersInfo?.Substring(0, headersInfo.Length - 1);
 
                 activity.SetTag("http.response.headers", modifiedString);
             };
