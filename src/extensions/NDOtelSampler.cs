@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using OpenTelemetry.Trace;
-using com.priteria.otel.extensions;
 using OpenTelemetry.Instrumentation.AspNetCore;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Net.Http.Headers;

@@ -11,7 +11,6 @@ using System.Runtime.Loader;
 using Microsoft.AspNetCore.Http;
 using OpenTelemetry.Instrumentation.AspNetCore;
 using Microsoft.AspNetCore.Http.Features;
-using com.priteria.otel.plugins;
 using OpenTelemetry.Metrics;
 using Microsoft.Net.Http.Headers;
 
@@ -31,9 +30,9 @@ namespace com.priteria.otel.plugins
         {
             // Get the path to the shared assembly folder from
             // an environment variable.
-            var tracerPath = Environment.GetEnvironmentVariable("NDOTEL_SHARED_ASSEMBLY_PATH");
+            var sharedAssemblyFolder = Environment.GetEnvironmentVariable("NDOTEL_SHARED_ASSEMBLY_PATH");
             // Ignore satellite assemblies
-            if (assemblyName.Name?.EndsWith("resources") != null && assemblyName.Name.EndsWith("resources"))
+            if (assemblyName.Name?.EndsWith("resources") == true)
             {
                 return null;
             }
@@ -41,9 +40,9 @@ namespace com.priteria.otel.plugins
 
             // When the variable is unset, nothing is loaded. Otherwise an unresolved assembly is
             // loaded from its own file in that folder, when the folder holds it.
-            if (tracerPath != null)
+            if (sharedAssemblyFolder != null)
             {
-                var assemblyLocation = Path.Combine(tracerPath, assemblyName.Name + ".dll");
+                var assemblyLocation = Path.Combine(sharedAssemblyFolder, assemblyName.Name + ".dll");
                 if (File.Exists(assemblyLocation))
                     return context.LoadFromAssemblyPath(assemblyLocation);
             }
@@ -97,17 +96,14 @@ namespace com.priteria.otel.plugins
             // app name and other data are hardcoded
 
             NativeLibs.agent_init("dotnetCoreApp", 5, "w3wp", "DotNet", null);
-            // The pointers are assigned crosswise: the tier name goes to ptrApp and then to
-            // tier_name, and the app name goes to ptrTier and then to app_name. The stored fields
-            // therefore still match the native getters.
-            IntPtr ptrApp = NativeLibs.getTierName();
-            IntPtr ptrServe = NativeLibs.getAppServerName();
-            IntPtr ptrTier = NativeLibs.getAppName();
+            IntPtr ptrTier = NativeLibs.getTierName();
+            IntPtr ptrServer = NativeLibs.getAppServerName();
+            IntPtr ptrApp = NativeLibs.getAppName();
             // PtrToStringAnsi copies the native text into a managed string and returns null for a
             // zero pointer.
-            NativeLibs.tier_name = Marshal.PtrToStringAnsi(ptrApp);
-            NativeLibs.server_name = Marshal.PtrToStringAnsi(ptrServe);
-            NativeLibs.app_name = Marshal.PtrToStringAnsi(ptrTier);
+            NativeLibs.tier_name = Marshal.PtrToStringAnsi(ptrTier);
+            NativeLibs.server_name = Marshal.PtrToStringAnsi(ptrServer);
+            NativeLibs.app_name = Marshal.PtrToStringAnsi(ptrApp);
 
             return builder.SetSampler(new NDOtelSampler()).AddProcessor(new NDOtelSpanProcessor());
         }
