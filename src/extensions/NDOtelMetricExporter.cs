@@ -33,7 +33,7 @@ public partial class NDOtelMetricExporter : BaseExporter<Metric>
         }
         catch (Exception e)
         {
-            NativeLibs.Logs(0, "NDMetricExporter Export Exception: " + e.Message);
+            NativeLibs.Logs((int)LogLevel.ERROR, "NDMetricExporter Export Exception: " + e.Message);
             return ExportResult.Failure;
         }
 

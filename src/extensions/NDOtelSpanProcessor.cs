@@ -123,10 +123,9 @@ namespace com.priteria.otel.extensions
                             }
                         }
 
-                        int num = (targetSignatureTypes != null) ? targetSignatureTypes.Length : 0;
                         // The cast to ushort keeps only the low 16 bits, so a list longer than
                         // 65535 names would record a shorter count than was allocated.
-                        TargetSignatureTypesLength = (ushort)num;
+                        TargetSignatureTypesLength = (ushort)(targetSignatureTypes?.Length ?? 0);
                         TargetMinimumMajor = targetMinimumMajor;
                         TargetMinimumMinor = targetMinimumMinor;
                         TargetMinimumPatch = targetMinimumPatch;
@@ -170,8 +169,8 @@ namespace com.priteria.otel.extensions
                 {
                     NativeLibs.tr_number = NativeLibs.getCurrentTR();
                 }
-                // The tier, server and instance come from static fields that the shown code never
-                // sets; until they are assigned elsewhere these tags get a null value.
+                // The tier, server and instance come from static fields that
+                // NDOtelPlugin.BeforeConfigureTracerProvider sets; until then these tags get a null value.
                 activity.SetTag("cav.tier", NativeLibs.tier_name);
                 activity.SetTag("cav.server", NativeLibs.server_name);
                 activity.SetTag("cav.instance", NativeLibs.app_name);
@@ -209,12 +208,12 @@ namespace com.priteria.otel.extensions
                 {
                     // The native library owns the returned string, so freePtr is called only after
                     // it has been copied into a managed string.
-                    IntPtr botPtr = NativeLibs.getBTName(url, null, null, methodType);
-                    string bot = Marshal.PtrToStringAnsi(botPtr);
-                    activity.SetTag("cav.BT", bot);
+                    IntPtr btNamePtr = NativeLibs.getBTName(url, null, null, methodType);
+                    string btName = Marshal.PtrToStringAnsi(btNamePtr);
+                    activity.SetTag("cav.BT", btName);
                     // If SetTag or the copy throws, this line is skipped and the native string is
                     // not freed.
-                    NativeLibs.freePtr(botPtr);
+                    NativeLibs.freePtr(btNamePtr);
                 }
                 catch (Exception e)
                 {
